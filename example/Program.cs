@@ -52,7 +52,8 @@ public static class Program
         terminal.groupCredits = 60;
         terminal.buyableItemsList = new[] { "Walkie-talkie", "Flashlight", "Shovel", "Lockpicker", "Ladder", "Boombox" };
         terminal.buyableVehicles = new[] { "Truck", "Tractor" };
-        terminal.itemSalesPercentages = Enumerable.Repeat(100, terminal.buyableItemsList.Length + terminal.buyableVehicles.Length).ToArray();
+        terminal.itemSalesPercentages = Enumerable.Repeat(100,
+            terminal.buyableItemsList.Length + terminal.buyableVehicles.Length).ToArray();
         terminal.RotateShipDecorSelection();
         terminal.SetItemSales();
         UnityEngine.SceneManagement.SceneManager.LoadScene("Ship");
