@@ -161,12 +161,11 @@ public class FastBufferWriter : System.IDisposable
 
     public void WriteValueSafe(int value) => System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(Reserve(sizeof(int)), value);
 
+    // Characters are written two bytes each, as the plug-in asks.
     public void WriteValueSafe(string s, bool oneByteChars = false)
     {
         WriteValueSafe(s.Length);
-        foreach (char c in s)
-            if (oneByteChars) Reserve(1)[0] = (byte)c;
-            else System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(Reserve(sizeof(char)), c);
+        foreach (char c in s) System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(Reserve(sizeof(char)), c);
     }
 
     public void Dispose() { }
@@ -198,8 +197,7 @@ public class FastBufferReader
         ReadValueSafe(out int length);
         char[] chars = new char[length];
         for (int i = 0; i < length; i++)
-            chars[i] = oneByteChars ? (char)Take(1)[0]
-                : (char)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(Take(sizeof(char)));
+            chars[i] = (char)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(Take(sizeof(char)));
         s = new string(chars);
     }
 

@@ -3,7 +3,6 @@ namespace UnityEngine.SceneManagement;
 
 public struct Scene
 {
-    public string name;
 }
 
 public enum LoadSceneMode
@@ -15,5 +14,5 @@ public static class SceneManager
 {
     public static event System.Action<Scene, LoadSceneMode> sceneLoaded;
 
-    public static void LoadScene(string sceneName) => sceneLoaded?.Invoke(new Scene { name = sceneName }, LoadSceneMode.Single);
+    public static void LoadScene(string sceneName) => sceneLoaded?.Invoke(new Scene(), LoadSceneMode.Single);
 }

@@ -8,7 +8,7 @@ public class Object
     public HideFlags hideFlags;
 
     public static T FindObjectOfType<T>() where T : Object =>
-        GameObject.All.Where(o => o.activeSelf).SelectMany(o => o.Components).OfType<T>().FirstOrDefault();
+        GameObject.ActiveComponents.OfType<T>().FirstOrDefault();
 
     // Loading a scene here unloads nothing, so there is nothing to keep.
     public static void DontDestroyOnLoad(Object target) { }
@@ -21,6 +21,9 @@ public sealed class GameObject : Object
 {
     internal static readonly System.Collections.Generic.List<GameObject> All = new();
     internal readonly System.Collections.Generic.List<Component> Components = new();
+
+    internal static System.Collections.Generic.IEnumerable<Component> ActiveComponents =>
+        All.Where(o => o.activeSelf).SelectMany(o => o.Components);
 
     public GameObject(string name) => All.Add(this);
 
@@ -54,8 +57,7 @@ public class MonoBehaviour : Behaviour
     /// </summary>
     public static void RunFrame()
     {
-        foreach (MonoBehaviour behaviour in GameObject.All.Where(o => o.activeSelf)
-            .SelectMany(o => o.Components).OfType<MonoBehaviour>().Where(b => b.enabled).ToArray())
+        foreach (MonoBehaviour behaviour in GameObject.ActiveComponents.OfType<MonoBehaviour>().Where(b => b.enabled).ToArray())
             behaviour.Call("Update");
     }
 }
