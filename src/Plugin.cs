@@ -187,8 +187,8 @@ internal sealed class MoneyNetwork : MonoBehaviour
         // limits the request to once per session.
         using (Unity.Netcode.FastBufferWriter writer = new Unity.Netcode.FastBufferWriter(
             1, Unity.Collections.Allocator.Temp))
-            manager.CustomMessagingManager.SendNamedMessage(QuotaStateRequest, 0uL,
-                writer, Unity.Netcode.NetworkDelivery.ReliableSequenced);
+            manager.CustomMessagingManager.SendNamedMessage(QuotaStateRequest,
+                Unity.Netcode.NetworkManager.ServerClientId, writer, Unity.Netcode.NetworkDelivery.ReliableSequenced);
         quotaRequested = true;
     }
 
