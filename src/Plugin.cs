@@ -324,10 +324,8 @@ internal sealed class MoneyNetwork : MonoBehaviour
         using (Unity.Netcode.FastBufferWriter writer = new Unity.Netcode.FastBufferWriter(
             sizeof(int) * 2, Unity.Collections.Allocator.Temp))
         {
-            int fulfilled = day.quotaFulfilled;
-            int quota = day.profitQuota;
-            writer.WriteValueSafe(fulfilled);
-            writer.WriteValueSafe(quota);
+            writer.WriteValueSafe(day.quotaFulfilled);
+            writer.WriteValueSafe(day.profitQuota);
             if (recipient.HasValue)
                 manager.CustomMessagingManager.SendNamedMessage(QuotaChannel, recipient.Value,
                     writer, Unity.Netcode.NetworkDelivery.ReliableSequenced);
@@ -409,13 +407,10 @@ internal sealed class MoneyNetwork : MonoBehaviour
         using (Unity.Netcode.FastBufferWriter writer = new Unity.Netcode.FastBufferWriter(
             (2 + decorIds.Count + sales.Length) * sizeof(int), Unity.Collections.Allocator.Temp))
         {
-            int count = decorIds.Count;
-            writer.WriteValueSafe(count);
-            foreach (int id in decorIds) { int value = id; writer.WriteValueSafe(value); }
-            count = sales.Length;
-            writer.WriteValueSafe(count);
-            foreach (int percentage in sales) { int value = percentage;
-                writer.WriteValueSafe(value); }
+            writer.WriteValueSafe(decorIds.Count);
+            foreach (int id in decorIds) writer.WriteValueSafe(id);
+            writer.WriteValueSafe(sales.Length);
+            foreach (int percentage in sales) writer.WriteValueSafe(percentage);
             if (recipient.HasValue)
                 manager.CustomMessagingManager.SendNamedMessage(ShopChannel, recipient.Value, writer,
                     Unity.Netcode.NetworkDelivery.ReliableSequenced);
