@@ -286,8 +286,8 @@ internal sealed class MoneyNetwork : MonoBehaviour
                 && !player.isPlayerDead) { approved = true; break; }
         if (!approved) return;
         // The read order, command then amount, must match the write order in Request.
-        reader.ReadValueSafe(out int command, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
-        reader.ReadValueSafe(out int amount, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
+        reader.ReadValueSafe(out int command);
+        reader.ReadValueSafe(out int amount);
         Terminal terminal = FindObjectOfType<Terminal>();
         string result = Execute(terminal, amount, command, false);
         using (Unity.Netcode.FastBufferWriter writer = new Unity.Netcode.FastBufferWriter(
@@ -350,8 +350,8 @@ internal sealed class MoneyNetwork : MonoBehaviour
         // Only the server's messages are applied, and negative values are dropped.
         if (manager == null || manager.IsServer || sender != Unity.Netcode.NetworkManager.ServerClientId
             || !reader.TryBeginRead(sizeof(int) * 2)) return;
-        reader.ReadValueSafe(out int fulfilled, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
-        reader.ReadValueSafe(out int quota, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
+        reader.ReadValueSafe(out int fulfilled);
+        reader.ReadValueSafe(out int quota);
         if (fulfilled < 0 || quota < 0 || TimeOfDay.Instance == null) return;
         TimeOfDay.Instance.quotaFulfilled = fulfilled;
         TimeOfDay.Instance.profitQuota = quota;
@@ -424,7 +424,7 @@ internal sealed class MoneyNetwork : MonoBehaviour
     {
         if (manager == null || manager.IsServer || sender != Unity.Netcode.NetworkManager.ServerClientId
             || !reader.TryBeginRead(sizeof(int))) return;
-        reader.ReadValueSafe(out int decorCount, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
+        reader.ReadValueSafe(out int decorCount);
         Terminal terminal = FindObjectOfType<Terminal>();
         // The 4096 cap limits how much a single message can make the client allocate. The
         // (decorCount + 1) read covers the ids plus the sales count that follows them.
@@ -434,17 +434,16 @@ internal sealed class MoneyNetwork : MonoBehaviour
         System.Collections.Generic.List<TerminalNode> decor = new System.Collections.Generic.List<TerminalNode>();
         for (int i = 0; i < decorCount; i++)
         {
-            reader.ReadValueSafe(out int id, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
+            reader.ReadValueSafe(out int id);
             // Everything is checked before any state changes. One bad id or percentage drops the
             // whole message and leaves the terminal as it was.
             if (id < 0 || id >= unlockables.Count || unlockables[id].shopSelectionNode == null) return;
             decor.Add(unlockables[id].shopSelectionNode);
         }
-        reader.ReadValueSafe(out int salesCount, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
+        reader.ReadValueSafe(out int salesCount);
         if (salesCount < 0 || salesCount > 4096 || !reader.TryBeginRead(salesCount * sizeof(int))) return;
         int[] sales = new int[salesCount];
-        for (int i = 0; i < salesCount; i++) { reader.ReadValueSafe(out sales[i],
-            default(Unity.Netcode.FastBufferWriter.ForPrimitives));
+        for (int i = 0; i < salesCount; i++) { reader.ReadValueSafe(out sales[i]);
             if (sales[i] < 0 || sales[i] > 100) return; }
         // A length that differs from the local item and vehicle lists would put percentages on the
         // wrong entries, so such a message is ignored.

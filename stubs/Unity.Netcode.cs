@@ -155,10 +155,6 @@ public class FastBufferWriter : System.IDisposable
 
     public FastBufferWriter(int size, Collections.Allocator allocator) => buffer = new byte[size];
 
-    public struct ForPrimitives
-    {
-    }
-
     public void WriteValueSafe(int value) => System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(Reserve(sizeof(int)), value);
 
     // Characters are written two bytes each, as the plug-in asks.
@@ -189,7 +185,7 @@ public class FastBufferReader
 
     public bool TryBeginRead(int bytes) => bytes >= 0 && position + bytes <= data.Length;
 
-    public void ReadValueSafe(out int value, FastBufferWriter.ForPrimitives unused = default) =>
+    public void ReadValueSafe(out int value) =>
         value = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(Take(sizeof(int)));
 
     public void ReadValueSafe(out string s, bool oneByteChars = false)
