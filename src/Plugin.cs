@@ -11,7 +11,7 @@ using UnityEngine.SceneManagement;
 public sealed class Plugin : BaseUnityPlugin
 {
     internal static Plugin Instance;
-    internal static ConfigEntry<bool> HostOnly;
+    internal static ConfigEntry<bool> MoneyHostOnly;
     internal static ConfigEntry<bool> QuotaHostOnly;
     internal static ConfigEntry<bool> RerollHostOnly;
     private static ManualLogSource log;
@@ -21,7 +21,7 @@ public sealed class Plugin : BaseUnityPlugin
         Instance = this;
         log = Logger;
         // By default anyone may add credits, while quota and reroll are limited to the host.
-        HostOnly = Config.Bind("Permissions", "AddMoneyHostOnly", false, "Restrict AddMoney/AddM to the host.");
+        MoneyHostOnly = Config.Bind("Permissions", "AddMoneyHostOnly", false, "Restrict AddMoney/AddM to the host.");
         QuotaHostOnly = Config.Bind("Permissions", "AddQuotaHostOnly", true, "Restrict AddQuota/AddQ to the host.");
         RerollHostOnly = Config.Bind("Permissions", "RerollHostOnly", true, "Restrict Reroll/RR to the host.");
         // Only CommandPatch is patched.
@@ -252,7 +252,7 @@ internal sealed class MoneyNetwork : MonoBehaviour
         if (manager == null || !manager.IsServer) return "Host is not ready.";
         if (command < 0 || command > 2) return "Unknown command.";
         bool hostOnly = command == 1 ? Plugin.QuotaHostOnly.Value
-            : command == 2 ? Plugin.RerollHostOnly.Value : Plugin.HostOnly.Value;
+            : command == 2 ? Plugin.RerollHostOnly.Value : Plugin.MoneyHostOnly.Value;
         // Only requests that arrive over the network pass false here.
         if (!host && hostOnly)
             return "Only the host may use " + (command == 1 ? "AddQuota/AddQ."
