@@ -214,7 +214,7 @@ internal sealed class MoneyNetwork : MonoBehaviour
         hasRerolled = false;
         pendingTerminal = null;
         if (manager == null) return;
-        manager.CustomMessagingManager.RegisterNamedMessageHandler(RequestChannel, Receive);
+        manager.CustomMessagingManager.RegisterNamedMessageHandler(RequestChannel, ReceiveRequest);
         manager.CustomMessagingManager.RegisterNamedMessageHandler(ReplyChannel, ReceiveReply);
         manager.CustomMessagingManager.RegisterNamedMessageHandler(QuotaChannel, ReceiveQuota);
         manager.CustomMessagingManager.RegisterNamedMessageHandler(ShopChannel, ReceiveShop);
@@ -274,7 +274,7 @@ internal sealed class MoneyNetwork : MonoBehaviour
         return "Added " + amount + " credits. Group balance: " + next + ".";
     }
 
-    private void Receive(ulong sender, Unity.Netcode.FastBufferReader reader)
+    private void ReceiveRequest(ulong sender, Unity.Netcode.FastBufferReader reader)
     {
         if (manager == null || !manager.IsServer || !reader.TryBeginRead(sizeof(int) * 2)
             || StartOfRound.Instance == null) return;
