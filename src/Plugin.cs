@@ -258,10 +258,10 @@ internal sealed class MoneyNetwork : MonoBehaviour
             return "Only the host may use " + (command == 1 ? "AddQuota/AddQ."
                 : command == 2 ? "Reroll/RR." : "AddMoney/AddM.");
         if (terminal == null || !terminal.IsSpawned) return "Terminal is not ready.";
-        return command == 2 ? Reroll(terminal) : command == 1 ? ApplyQuota(amount) : Apply(terminal, amount);
+        return command == 2 ? Reroll(terminal) : command == 1 ? ApplyQuota(amount) : ApplyMoney(terminal, amount);
     }
 
-    private static string Apply(Terminal terminal, int amount)
+    private static string ApplyMoney(Terminal terminal, int amount)
     {
         // The sum is taken in long to catch overflow. For example, 2,147,483,000 + 1,000 is
         // greater than int.MaxValue and is rejected before groupCredits changes.
@@ -305,7 +305,7 @@ internal sealed class MoneyNetwork : MonoBehaviour
     {
         TimeOfDay day = TimeOfDay.Instance;
         if (day == null || !day.IsSpawned) return "Quota is not ready.";
-        // Computed in long for the same overflow reason as Apply.
+        // Computed in long for the same overflow reason as ApplyMoney.
         long next = day.quotaFulfilled + (long)amount;
         if (amount <= 0 || next < 0 || next > int.MaxValue)
             return "Amount exceeds the supported quota progress.";
