@@ -443,8 +443,11 @@ internal sealed class MoneyNetwork : MonoBehaviour
         reader.ReadValueSafe(out int salesCount);
         if (salesCount < 0 || salesCount > 4096 || !reader.TryBeginRead(salesCount * sizeof(int))) return;
         int[] sales = new int[salesCount];
-        for (int i = 0; i < salesCount; i++) { reader.ReadValueSafe(out sales[i]);
-            if (sales[i] < 0 || sales[i] > 100) return; }
+        for (int i = 0; i < salesCount; i++)
+        {
+            reader.ReadValueSafe(out sales[i]);
+            if (sales[i] < 0 || sales[i] > 100) return;
+        }
         // A length that differs from the local item and vehicle lists would put percentages on the
         // wrong entries, so such a message is ignored.
         if (salesCount != terminal.buyableItemsList.Length + terminal.buyableVehicles.Length) return;
