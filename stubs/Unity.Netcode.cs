@@ -158,7 +158,7 @@ public class FastBufferWriter : System.IDisposable
     public void WriteValueSafe(int value) => System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(Reserve(sizeof(int)), value);
 
     // Characters are written two bytes each, as the plug-in asks.
-    public void WriteValueSafe(string s, bool oneByteChars = false)
+    public void WriteValueSafe(string s, bool oneByteChars)
     {
         WriteValueSafe(s.Length);
         foreach (char c in s) System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(Reserve(sizeof(char)), c);
@@ -188,7 +188,7 @@ public class FastBufferReader
     public void ReadValueSafe(out int value) =>
         value = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(Take(sizeof(int)));
 
-    public void ReadValueSafe(out string s, bool oneByteChars = false)
+    public void ReadValueSafe(out string s, bool oneByteChars)
     {
         ReadValueSafe(out int length);
         char[] chars = new char[length];
